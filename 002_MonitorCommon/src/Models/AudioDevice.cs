@@ -1,0 +1,15 @@
+namespace Monitor.Common.Models
+{
+    /// <summary>
+    /// An active audio endpoint; DataFlow is "Render" or "Capture".
+    /// </summary>
+    public class AudioDevice
+    {
+        public string Id {get; set;}
+        public string DisplayName {get; set;}
+        public string DataFlow {get; set;}
+        public bool IsDefaultCommunicationsDevice {get; set;}
+        public bool IsDefaultConsoleDevice {get; set;}
+        public bool IsDefaultMultimediaDevice {get; set;}
+    }
+}

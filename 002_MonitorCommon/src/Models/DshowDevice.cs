@@ -1,0 +1,12 @@
+namespace Monitor.Common.Models
+{
+    /// <summary>
+    /// A capture device the encoder lists for dshow: 1 video, 2 audio, 3 camera.
+    /// </summary>
+    public class DshowDevice
+    {
+        public int DeviceTypeId {get; set; }
+        public string DeviceType {get; set;}
+        public string DeviceName {get; set;}
+    }
+}
