@@ -50,5 +50,14 @@ namespace Monitor.Tests
 
             Assert.Equal(new[] { "1 : Integrated Camera", "2 : Microphone (Realtek(R) Audio)" }, new FFMpegClient(NullLogger.Instance).GetDevices());
         }
+
+        [Fact]
+        public void FFMpegListingsAreEmptyWhereNoEncoderStands()
+        {
+            Environment.CurrentDirectory = System.IO.Path.GetTempPath();
+
+            Assert.Empty(new FFMpegClient(NullLogger.Instance).GetDevices());
+            Assert.Empty(new FFMpegClient(NullLogger.Instance).GetDshowDevices());
+        }
     }
 }

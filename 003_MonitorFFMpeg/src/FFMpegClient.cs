@@ -38,8 +38,9 @@ namespace Monitor.FFMpeg
         {
             FFMpegInput input = new FFMpegInput();
             input.Args = new string[] { "-list_devices true", "-f dshow", "-i dummy" };
-            StreamReader sr = utils.StartProcess(input);
+            using StreamReader sr = utils.StartProcess(input);
             List<string> devices = new List<string>();
+            if (sr == null) return devices;
             // Devices are listed video first, so every name before the audio header counts as
             // video.
             string devicetype = "1";
@@ -74,8 +75,9 @@ namespace Monitor.FFMpeg
         {
             FFMpegInput input = new FFMpegInput();
             input.Args = new string[] { "-list_devices true", "-f dshow", "-i dummy" };
-            StreamReader sr = utils.StartProcess(input);
+            using StreamReader sr = utils.StartProcess(input);
             List<DshowDevice> devices = new List<DshowDevice>();
+            if (sr == null) return devices;
             int devicetype = 1;
             string deviceTypeName = "video";
             string line;
