@@ -69,7 +69,7 @@ namespace Monitor.Tests
         {
             var client = new FFMpegClient(NullLogger.Instance);
             client.GetDevices();
-            Stream((worker, e) => Utilities.StartEncoderProcess(Endless, worker, e), new List<string>(), worker => worker.CancelAsync());
+            Stream((worker, e) => new FFMpegClient(NullLogger.Instance).utils.StartStreamProcess(Endless, worker, e), new List<string>(), worker => worker.CancelAsync());
 
             Assert.True(client.StopCurrentProcess());
             Assert.True(EncoderEnds());
@@ -78,7 +78,7 @@ namespace Monitor.Tests
         [Fact]
         public void KillEncoderProcessesEndsTheEncoderThatACancelLeavesRunning()
         {
-            Stream((worker, e) => Encoder.StartEncoderProcess(Endless, worker, e), new List<string>(), worker => worker.CancelAsync());
+            Stream((worker, e) => new FFMpegClient(NullLogger.Instance).utils.StartStreamProcess(Endless, worker, e), new List<string>(), worker => worker.CancelAsync());
             Assert.NotEmpty(Process.GetProcessesByName("ixrivex_encoder"));
 
             Encoder.KillEncoderProcesses();

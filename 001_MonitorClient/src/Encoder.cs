@@ -72,7 +72,7 @@ namespace Monitor.Client
         /// </summary>
         public static List<DshowDevice> GetDshowDevices()
         {
-            var stream = StartEncoderProcess(new string[3]{
+            using var stream = StartEncoderProcess(new string[3]{
                     "-list_devices true",
                     "-f dshow",
                     "-i dummy"
@@ -172,6 +172,8 @@ namespace Monitor.Client
                     if (worker.CancellationPending)
                     {
                         e.Cancel = true;
+                        q.Kill();
+                        q.Close();
 
                         worker.Dispose();
                         worker = null;

@@ -162,7 +162,7 @@ namespace Monitor.Client
 		{
 			// The encoder prints its device list on standard error; the reader is read until end
 			// of stream.
-			var reader = StartEncoderProcess(new string[] { "-list_devices true", "-f dshow", "-i dummy" });
+			using var reader = StartEncoderProcess(new string[] { "-list_devices true", "-f dshow", "-i dummy" });
 
 			string line;
 			var dshowDevices = new List<DshowDevice>();
@@ -278,6 +278,8 @@ namespace Monitor.Client
 						if (worker.CancellationPending == true)
 						{
 							e.Cancel = true;
+							process.Kill();
+							process.Close();
 							worker.Dispose();
 							worker = null;
 							GC.Collect();
