@@ -308,25 +308,25 @@ namespace Monitor.Client
 		}
 
 		/// <summary>
-		/// Kills every process named ixrivex_encoder the user can reach; the first failure ends the
-		/// loop silently, leaving later ones running.
+		/// Kills every process named ixrivex_encoder the user can reach; one that fails is skipped
+		/// silently and the loop goes on to the rest.
 		/// </summary>
 		public static void KillEncoderProcesses()
 		{
-			try
+			var list = Process.GetProcesses();
+			foreach (var p in list)
 			{
-				var list = Process.GetProcesses();
-				foreach (var p in list)
+				try
 				{
 					if (p.ProcessName == "ixrivex_encoder")
 					{
 						p.Kill();
 					}
 				}
-			}
-			catch (Exception)
-			{
+				catch (Exception)
+				{
 
+				}
 			}
 		}
 
