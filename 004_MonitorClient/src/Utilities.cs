@@ -22,6 +22,9 @@ namespace Monitor.Client
 		private static extern IntPtr CreateDC(string lpszDriver, string lpszDevice,
 			string lpszOutput, IntPtr lpInitData);
 
+		[DllImport("gdi32.dll")]
+		private static extern bool DeleteDC(IntPtr hdc);
+
 		public enum DeviceCap
 		{
 			VERTRES = 10,
@@ -101,6 +104,7 @@ namespace Monitor.Client
 
 			int LogicalScreenHeight = GetDeviceCaps(desktopDc, (int)DeviceCap.VERTRES);
 			int PhysicalScreenHeight = GetDeviceCaps(desktopDc, (int)DeviceCap.DESKTOPVERTRES);
+			DeleteDC(desktopDc);
 			float ScreenScalingFactor = ((float)PhysicalScreenHeight) / ((float)LogicalScreenHeight);
 			// A zero logical height can give NaN from 0/0, and that case falls back to 1.0; a
 			// nonzero over zero gives infinity, which passes through.

@@ -1,6 +1,7 @@
 /*
- * Stand-in for Windows' gdi32.dll on Linux, with just the two calls that
- * Monitor.Client.Utilities.GetVideoDevices makes. The device context is the X display.
+ * Stand-in for Windows' gdi32.dll on Linux, with just the calls that
+ * Monitor.Client.Utilities.GetVideoDevices makes. The device context is a connection to the X
+ * display, which DeleteDC closes.
  * DESKTOPVERTRES is the screen's height in pixels; VERTRES is that height divided by the
  * display scaling that the setting DISPLAY_SCALE gives in percent (default 100), as Windows'
  * scaling does. Monitor.Client.dll.config maps gdi32.dll to this library.
@@ -13,11 +14,12 @@
 
 void *CreateDC(const void *driver, const void *device, const void *output, const void *initData)
 {
-	static Display *display;
+	return XOpenDisplay(NULL);
+}
 
-	if (display == NULL)
-		display = XOpenDisplay(NULL);
-	return display;
+int DeleteDC(void *hdc)
+{
+	return hdc != NULL && XCloseDisplay((Display *)hdc) == 0;
 }
 
 int GetDeviceCaps(void *hdc, int index)
