@@ -122,16 +122,16 @@ namespace Monitor.Client
 		{
 			var audioDevices = new List<AudioDevice>();
 
-			var enumerator = new MMDeviceEnumerator();
+			using var enumerator = new MMDeviceEnumerator();
 
 			try
 			{
 				// Each default lookup throws when no endpoint has that role, which the catch turns
 				// into NoAudioDevicesException, so a machine without a default mic or speaker
 				// fails here.
-				MMDevice defaultCommunicationsDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
-				MMDevice consoleDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console);
-				MMDevice multimediaDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+				using MMDevice defaultCommunicationsDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+				using MMDevice consoleDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console);
+				using MMDevice multimediaDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
 				foreach (MMDevice device in enumerator.EnumerateAudioEndPoints(DataFlow.All, DeviceState.Active))
 				{
@@ -144,6 +144,7 @@ namespace Monitor.Client
 						IsDefaultConsoleDevice = device.ID == consoleDevice.ID ? true : false,
 						IsDefaultMultimediaDevice = device.ID == multimediaDevice.ID ? true : false
 					});
+					device.Dispose();
 				}
 			}
 			catch (Exception)

@@ -30,14 +30,21 @@ namespace NAudio.CoreAudioApi
         Active = 1
     }
 
-    public class MMDevice
+    public class MMDevice : IDisposable
     {
         public string ID { get; set; }
         public string DeviceFriendlyName { get; set; }
         public DataFlow DataFlow { get; set; }
+
+        /// <summary>
+        /// Holds nothing to release; the real one releases its COM object.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class MMDeviceEnumerator
+    public class MMDeviceEnumerator : IDisposable
     {
         private const int ElementNotFound = unchecked((int)0x80070490);
 
@@ -81,6 +88,10 @@ namespace NAudio.CoreAudioApi
                 throw new COMException("Element not found.", ElementNotFound);
             }
             return device;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
