@@ -1,9 +1,3 @@
-using Microsoft.Extensions.Logging;
-using Monitor.FFMpeg.Models;
-using Monitor.FFMpeg;
-using Monitor.FFMpeg.Helpers;
-
-
 namespace Monitor.FFMpeg.Models
 {
     /// <summary>
