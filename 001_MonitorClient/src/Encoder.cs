@@ -31,8 +31,8 @@ namespace Monitor.Client
 
             #region PROCESS START INFO
 
-            Process q = new Process();
-            q.StartInfo.FileName = GetEncoderDirectory();
+            Process process = new Process();
+            process.StartInfo.FileName = GetEncoderDirectory();
 
             StringBuilder arguments = new();
 
@@ -43,16 +43,16 @@ namespace Monitor.Client
                 arguments.Append($" {userinput}");
             }
 
-            q.StartInfo.Arguments = arguments.ToString();
+            process.StartInfo.Arguments = arguments.ToString();
 
-            q.StartInfo.RedirectStandardError = true;
-            q.StartInfo.UseShellExecute = false;
-            q.StartInfo.CreateNoWindow = true;
+            process.StartInfo.RedirectStandardError = true;
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.CreateNoWindow = true;
 
             #endregion PROCESS START INFO
 
             System.IO.StreamReader stream;
-            if (!q.Start())
+            if (!process.Start())
             {
                 Console.WriteLine("Error starting");
                 return null;
@@ -60,8 +60,8 @@ namespace Monitor.Client
 
             // The encoder writes its messages to standard error, so that stream is read and
             // standard output is not redirected.
-            stream = q.StandardError;
-            q.Close();
+            stream = process.StandardError;
+            process.Close();
 
             return stream;
         }
@@ -138,8 +138,8 @@ namespace Monitor.Client
 
                 #region PROCESS START INFO
 
-                Process q = new Process();
-                q.StartInfo.FileName = GetEncoderDirectory();
+                Process process = new Process();
+                process.StartInfo.FileName = GetEncoderDirectory();
 
                 StringBuilder arguments = new();
 
@@ -148,21 +148,21 @@ namespace Monitor.Client
                     arguments.Append($" {userinput}");
                 }
 
-                q.StartInfo.Arguments = arguments.ToString();
+                process.StartInfo.Arguments = arguments.ToString();
 
-                q.StartInfo.CreateNoWindow = true;
-                q.StartInfo.RedirectStandardError = true;
-                q.StartInfo.UseShellExecute = false;
-                q.StartInfo.RedirectStandardInput = true;
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.RedirectStandardError = true;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardInput = true;
 
                 #endregion PROCESS START INFO
 
-                if (!q.Start())
+                if (!process.Start())
                 {
                     return string.Format("Error Starting Stream Process");
                 }
 
-                var stream = q.StandardError;
+                var stream = process.StandardError;
 
                 string s;
                 while ((s = stream.ReadLine()) != null)
@@ -172,8 +172,8 @@ namespace Monitor.Client
                     if (worker.CancellationPending)
                     {
                         e.Cancel = true;
-                        q.Kill();
-                        q.Close();
+                        process.Kill();
+                        process.Close();
 
                         worker.Dispose();
                         worker = null;
@@ -185,7 +185,7 @@ namespace Monitor.Client
                     worker.ReportProgress(10, s);
                 }
 
-                q.Close();
+                process.Close();
 
                 // A normal end of output returns "Process Failed" unless cancellation was already
                 // flagged.
