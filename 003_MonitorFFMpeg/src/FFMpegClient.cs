@@ -56,10 +56,10 @@ namespace Monitor.FFMpeg
                     }
                     // Takes the first quoted text on the line; lines without quotes give an empty
                     // string and are skipped.
-                    string returnstring = Regex.Match(line, @"""([^""]*)""").Groups[1].Value;
-                    if (returnstring != String.Empty)
+                    string deviceName = Regex.Match(line, @"""([^""]*)""").Groups[1].Value;
+                    if (deviceName != String.Empty)
                     {
-                        devices.Add($"{devicetype} : {returnstring}");
+                        devices.Add($"{devicetype} : {deviceName}");
                     }
                 }
             }
@@ -91,14 +91,14 @@ namespace Monitor.FFMpeg
                         devicetype = 2;
                         deviceTypeName = "audio";
                     }
-                    string returnstring = Regex.Match(line, @"""([^""]*)""").Groups[1].Value;
-                    if (returnstring != String.Empty)
+                    string deviceName = Regex.Match(line, @"""([^""]*)""").Groups[1].Value;
+                    if (deviceName != String.Empty)
                     {
                         devices.Add(new DshowDevice()
                         {
                             DeviceTypeId = devicetype,
                             DeviceType = deviceTypeName,
-                            DeviceName = returnstring
+                            DeviceName = deviceName
                         });
                     }
                 }
