@@ -16,7 +16,7 @@ namespace Monitor.Client
     /// </summary>
     public static class Encoder
     {
-        private static string GetEncoderDirectory()
+        private static string GetEncoderPath()
         {
             // The path is built from the current working directory, not the assembly location, so
             // launching from another folder will not find the encoder.
@@ -32,7 +32,7 @@ namespace Monitor.Client
             #region PROCESS START INFO
 
             Process process = new Process();
-            process.StartInfo.FileName = GetEncoderDirectory();
+            process.StartInfo.FileName = GetEncoderPath();
 
             StringBuilder arguments = new();
 
@@ -139,7 +139,7 @@ namespace Monitor.Client
                 #region PROCESS START INFO
 
                 Process process = new Process();
-                process.StartInfo.FileName = GetEncoderDirectory();
+                process.StartInfo.FileName = GetEncoderPath();
 
                 StringBuilder arguments = new();
 

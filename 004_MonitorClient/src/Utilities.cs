@@ -259,7 +259,7 @@ namespace Monitor.Client
 				var input = new string[] { streamCommand };
 
 				var process = new Process();
-				process.StartInfo.FileName = GetEncoderDirectory();
+				process.StartInfo.FileName = GetEncoderPath();
 
 				var stringBuilder = new StringBuilder();
 				foreach (var arg in input)
@@ -386,7 +386,7 @@ namespace Monitor.Client
 			}
 		}
 
-		private static string GetEncoderDirectory()
+		private static string GetEncoderPath()
 		{
 			// Resolved against the current directory, not the executable's folder, so it depends
 			// on where the client was launched from.
@@ -404,7 +404,7 @@ namespace Monitor.Client
 			KillEncoderProcesses();
 
 			var p = new Process();
-			p.StartInfo.FileName = GetEncoderDirectory();
+			p.StartInfo.FileName = GetEncoderPath();
 			var sb = new StringBuilder();
 			foreach (var arg in input)
 			{

@@ -28,7 +28,7 @@ namespace Monitor.FFMpeg.Helpers
                 // Any running encoder is killed first, so only one job runs at a time.
                 CheckForAndKillFFMpegProcesses();
                 proc = new Process();
-                proc.StartInfo.FileName = GetFFMpegDirectory();
+                proc.StartInfo.FileName = GetFFMpegPath();
                 StringBuilder sb = new StringBuilder();
                 foreach (var arg in input.Args)
                 {
@@ -67,7 +67,7 @@ namespace Monitor.FFMpeg.Helpers
                 FFMpegInput input = new FFMpegInput();
                 input.Args = new string[] { streamCommand };
                 proc = new Process();
-                proc.StartInfo.FileName = GetFFMpegDirectory();
+                proc.StartInfo.FileName = GetFFMpegPath();
                 StringBuilder sb = new StringBuilder();
                 foreach (var arg in input.Args)
                 {
@@ -123,7 +123,7 @@ namespace Monitor.FFMpeg.Helpers
             {
                 CheckForAndKillFFMpegProcesses();
                 proc = new Process();
-                proc.StartInfo.FileName = GetFFMpegDirectory();
+                proc.StartInfo.FileName = GetFFMpegPath();
                 StringBuilder sb = new StringBuilder();
                 foreach (var arg in input.Args)
                 {
@@ -215,7 +215,7 @@ namespace Monitor.FFMpeg.Helpers
                 _logger.LogError("{0}: {1}", $"CheckForAndKillFFMpegProcesses", e);
             }
         }
-        private string GetFFMpegDirectory()
+        private string GetFFMpegPath()
         {
             // Resolved against the current working directory, not the assembly location.
             return $"{Environment.CurrentDirectory}\\encoder\\ixrivex_encoder.exe";
