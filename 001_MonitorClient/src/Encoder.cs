@@ -88,9 +88,9 @@ namespace Monitor.Client
             {
                 Console.WriteLine(s);
 
-                if (s.ToString().StartsWith("[dshow"))
+                if (s.StartsWith("[dshow"))
                 {
-                    if (s.ToString().Contains("DirectShow audio devices"))
+                    if (s.Contains("DirectShow audio devices"))
                     {
                         // The header line has no quoted name, so it only switches the type and
                         // adds no device.
@@ -159,7 +159,7 @@ namespace Monitor.Client
 
                 if (!process.Start())
                 {
-                    return string.Format("Error Starting Stream Process");
+                    return "Error Starting Stream Process";
                 }
 
                 var stream = process.StandardError;

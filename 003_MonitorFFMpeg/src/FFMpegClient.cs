@@ -48,9 +48,9 @@ namespace Monitor.FFMpeg
             while ((line = sr.ReadLine()) != null)
             {
                 System.Console.WriteLine(line);
-                if (line.ToString().StartsWith("[dshow"))
+                if (line.StartsWith("[dshow"))
                 {
-                    if (line.ToString().Contains("DirectShow audio devices"))
+                    if (line.Contains("DirectShow audio devices"))
                     {
                         devicetype = "2";
                     }
@@ -84,9 +84,9 @@ namespace Monitor.FFMpeg
             while ((line = sr.ReadLine()) != null)
             {
                 System.Console.WriteLine(line);
-                if (line.ToString().StartsWith("[dshow"))
+                if (line.StartsWith("[dshow"))
                 {
-                    if (line.ToString().Contains("DirectShow audio devices"))
+                    if (line.Contains("DirectShow audio devices"))
                     {
                         devicetype = 2;
                         deviceTypeName = "audio";

@@ -94,7 +94,7 @@ namespace Monitor.Client
 			int LogicalScreenHeight = GetDeviceCaps(desktopDc, (int)DeviceCap.VERTRES);
 			int PhysicalScreenHeight = GetDeviceCaps(desktopDc, (int)DeviceCap.DESKTOPVERTRES);
 			// Physical over logical height gives the scale, e.g. 1350 / 1080 = 1.25 for 125%.
-			float ScreenScalingFactor = ((float)PhysicalScreenHeight) / ((float)LogicalScreenHeight);
+			float ScreenScalingFactor = (float)PhysicalScreenHeight / LogicalScreenHeight;
 			return ScreenScalingFactor; // 1.25 = 125%
 		}
 
@@ -105,7 +105,7 @@ namespace Monitor.Client
 			int LogicalScreenHeight = GetDeviceCaps(desktopDc, (int)DeviceCap.VERTRES);
 			int PhysicalScreenHeight = GetDeviceCaps(desktopDc, (int)DeviceCap.DESKTOPVERTRES);
 			DeleteDC(desktopDc);
-			float ScreenScalingFactor = ((float)PhysicalScreenHeight) / ((float)LogicalScreenHeight);
+			float ScreenScalingFactor = (float)PhysicalScreenHeight / LogicalScreenHeight;
 			// A zero logical height can give NaN from 0/0, and that case falls back to 1.0; a
 			// nonzero over zero gives infinity, which passes through.
 			if (!float.IsNaN(ScreenScalingFactor))
@@ -140,9 +140,9 @@ namespace Monitor.Client
 						Id = device.ID,
 						DisplayName = device.DeviceFriendlyName,
 						DataFlow = device.DataFlow.ToString(),
-						IsDefaultCommunicationsDevice = device.ID == defaultCommunicationsDevice.ID ? true : false,
-						IsDefaultConsoleDevice = device.ID == consoleDevice.ID ? true : false,
-						IsDefaultMultimediaDevice = device.ID == multimediaDevice.ID ? true : false
+						IsDefaultCommunicationsDevice = device.ID == defaultCommunicationsDevice.ID,
+						IsDefaultConsoleDevice = device.ID == consoleDevice.ID,
+						IsDefaultMultimediaDevice = device.ID == multimediaDevice.ID
 					});
 					device.Dispose();
 				}
@@ -176,11 +176,11 @@ namespace Monitor.Client
 			while ((line = reader.ReadLine()) != null)
 			{
 				Console.WriteLine(line);
-				if (line.ToString().StartsWith("[dshow"))
+				if (line.StartsWith("[dshow"))
 				{
 					// Every line after the first one ending in "(audio)" is labelled audio; the
 					// type never switches back to video.
-					if (line.ToString().EndsWith("(audio)"))
+					if (line.EndsWith("(audio)"))
 					{
 						deviceTypeId = 2;
 						deviceType = "audio";
@@ -280,7 +280,7 @@ namespace Monitor.Client
 					{
 						// Cancellation is checked only when a new stderr line arrives, so a silent
 						// encoder delays it.
-						if (worker.CancellationPending == true)
+						if (worker.CancellationPending)
 						{
 							e.Cancel = true;
 							process.Kill();
@@ -299,16 +299,16 @@ namespace Monitor.Client
 					}
 					process.Close();
 					// A stream that ends without cancellation is reported as failed.
-					return e.Cancel == true ? "Process Complete" : "Process Failed";
+					return e.Cancel ? "Process Complete" : "Process Failed";
 				}
 				else
 				{
-					return string.Format($"Error Starting Stream Process");
+					return "Error Starting Stream Process";
 				}
 			}
 			catch (Exception ex)
 			{
-				return string.Format($"Error: {ex}");
+				return $"Error: {ex}";
 			}
 		}
 
